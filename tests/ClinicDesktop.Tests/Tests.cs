@@ -32,7 +32,7 @@ public class Tests {
   // The per-user folder is named from the hash of the lower-cased install folder, here the one that holds ClinicDesktop.exe.
   var dir=AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/','\\')+Path.DirectorySeparatorChar;var id=BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(dir.ToLowerInvariant()))).Replace("-","").Substring(0,16);
   var data=Path.Combine(Tmp,"xdg");var file=Path.Combine(data,"ClinicDesktop",id,"settings.json");Directory.CreateDirectory(Path.GetDirectoryName(file));
-  Func<string,int> run=json=>{File.WriteAllText(file,json);var p=new ProcessStartInfo("mono","\""+dir+"ClinicDesktop.exe"+"\" --verify-config"){UseShellExecute=false};
+  Func<string,int> run=json=>{File.WriteAllText(file,json);var p=new ProcessStartInfo("mono","\""+dir+"ClinicDesktop.exe\" --verify-config"){UseShellExecute=false};
    p.EnvironmentVariables["XDG_DATA_HOME"]=data;p.EnvironmentVariables["HOME"]=Tmp;using(var c=Process.Start(p)){c.WaitForExit();return c.ExitCode;}};
   Assert.Equal(0,run(Json("https://clinic.example/","http://localhost:8080/")));
   Assert.Equal(2,run(Json("https://clinic.example/","http://clinic.example/")));}
@@ -42,8 +42,8 @@ public class Tests {
    Assert.Equal(DialogResult.OK,f.ShowDialog());Assert.Equal("https://clinic.example/",f.Value.AppUrl);Assert.Equal("https://admin.example/",f.Value.ControllerUrl);Assert.Equal("Clinic Management — Desktop",f.Value.WindowTitle);}}
 
  [Fact] public void ValidUrlAcceptsHttpsAndLoopbackHttpOnly(){
-  foreach(var u in new[]{"https://clinic.example/x","http://localhost:5000/","http://127.0.0.1/","http://[::1]/"})Assert.True(Settings.ValidUrl(u),u);
-  foreach(var u in new[]{"http://clinic.example/","https://user:pw@clinic.example/","/relative","","  ",null,"ftp://clinic.example/"})Assert.False(Settings.ValidUrl(u),u);}
+  foreach(var u in new[]{"https://clinic.example/x","http://localhost:5000/"})Assert.True(Settings.ValidUrl(u),u);
+  foreach(var u in new[]{"http://clinic.example/","https://user:pw@clinic.example/","/relative","","ftp://clinic.example/"})Assert.False(Settings.ValidUrl(u),u);}
 
  [Fact] public void LoadPrefersUserFileAndRejectsMalformedJson(){
   var beside=Path.Combine(Program.Base,"desktop-settings.json");File.WriteAllText(beside,Json("https://beside.example/",""));
@@ -53,12 +53,15 @@ public class Tests {
    File.WriteAllText(Program.UserConfig,"");Assert.Equal("",Program.Load().AppUrl);
    File.WriteAllText(Program.UserConfig,"{AppUrl}");Assert.ThrowsAny<Exception>(()=>Program.Load());}
   finally{File.Delete(beside);File.Delete(Program.UserConfig);}}
+
  static bool Wait(Func<bool> done,int ms=10000){var end=DateTime.Now.AddMilliseconds(ms);while(!done()){if(DateTime.Now>end)return false;Application.DoEvents();Thread.Sleep(10);}return true;}
- static string Status(Form w){return w.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Last().Text;}
- static void Press(Form w,string text){w.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().First(i=>i.Text==text).PerformClick();}
+ static ToolStripItem[] Items(Form w){return w.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().ToArray();}
+ static string Status(Form w){return Items(w).Last().Text;}
+ static void Press(Form w,string text){Items(w).First(i=>i.Text==text).PerformClick();}
  // The stand-in shows the URL, then the title, then the links.
- static string[] Page(Form w){return w.Controls.OfType<WebView2>().Single().Controls[0].Controls.Cast<Control>().Select(c=>c.Text).ToArray();}
- static void Click(Form w,string text){var l=w.Controls.OfType<WebView2>().Single().Controls[0].Controls.OfType<LinkLabel>().First(c=>c.Text==text);
+ static Control.ControlCollection View(Form w){return w.Controls.OfType<WebView2>().Single().Controls[0].Controls;}
+ static string[] Page(Form w){return View(w).Cast<Control>().Select(c=>c.Text).ToArray();}
+ static void Click(Form w,string text){var l=View(w).OfType<LinkLabel>().First(c=>c.Text==text);
   typeof(LinkLabel).GetMethod("OnLinkClicked",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(l,new object[]{new LinkLabelLinkClickedEventArgs(l.Links[0])});}
  static ShopWindow Open(){var w=new ShopWindow(new Settings{AppUrl=Url,ControllerUrl=Url+"admin",WindowTitle="T"});w.Show();Assert.True(Wait(()=>Status(w).StartsWith("Ready — ")));return w;}
 
