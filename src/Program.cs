@@ -88,5 +88,5 @@ internal sealed class ShopWindow : Form { private Settings config;private WebVie
  /// The deferral holds the request open across the await. It is completed in finally, so the
  /// request is released on failure too, and Handled stops the default browser window.
  /// </summary>
- private async void OpenNewWindow(object sender,CoreWebView2NewWindowRequestedEventArgs e){CoreWebView2Deferral deferral=e.GetDeferral();try{try{ShopWindow popupWindow=new ShopWindow(config,env,true);popupWindow.Show(this);await popupWindow.Initialize();e.NewWindow=popupWindow.web.CoreWebView2;e.Handled=true;}catch(Exception ex){e.Handled=true;MessageBox.Show(this,ex.Message,"Unable to open window");}}finally{deferral.Complete();}}
+ private async void OpenNewWindow(object sender,CoreWebView2NewWindowRequestedEventArgs e){CoreWebView2Deferral deferral=e.GetDeferral();ShopWindow popupWindow=null;try{try{popupWindow=new ShopWindow(config,env,true);popupWindow.Show(this);await popupWindow.Initialize();e.NewWindow=popupWindow.web.CoreWebView2;e.Handled=true;}catch(Exception ex){e.Handled=true;if(popupWindow!=null){popupWindow.Close();}MessageBox.Show(this,ex.Message,"Unable to open window");}}finally{deferral.Complete();}}
 }}
