@@ -23,7 +23,7 @@ public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs {interna
  public CoreWebView2Deferral GetDeferral(){Deferred=true;return new CoreWebView2Deferral(Open);}}
 public sealed class CoreWebView2Deferral {private Action done;internal CoreWebView2Deferral(Action a){done=a;}
  public void Complete(){var a=done;done=null;if(a!=null){a();}}}
-public sealed class CoreWebView2 {private readonly WinForms.WebView2 view;private string source;
+public sealed class CoreWebView2 {private readonly WinForms.WebView2 view;private string source;private int loads;
  internal CoreWebView2(WinForms.WebView2 v){view=v;Settings=new CoreWebView2Settings();}
  public CoreWebView2Settings Settings{get;private set;}
  public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -31,14 +31,14 @@ public sealed class CoreWebView2 {private readonly WinForms.WebView2 view;privat
  public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
  /// <summary>
  /// A cancelled navigation loads nothing. The page is fetched off the UI thread; it is shown and
- /// NavigationCompleted raised back on the UI thread.
+ /// NavigationCompleted raised back on the UI thread, unless a later navigation has started since.
  /// </summary>
- public void Navigate(string uri){var s=new CoreWebView2NavigationStartingEventArgs{Uri=uri};if(NavigationStarting!=null){NavigationStarting(this,s);}if(s.Cancel){return;}source=uri;
+ public void Navigate(string uri){var s=new CoreWebView2NavigationStartingEventArgs{Uri=uri};if(NavigationStarting!=null){NavigationStarting(this,s);}if(s.Cancel){return;}source=uri;var n=++loads;
   Task.Run(()=>{string html=null;var status=CoreWebView2WebErrorStatus.UnexpectedError;
    try{using(var c=new WebClient{Encoding=Encoding.UTF8}){html=c.DownloadString(uri);}}
    catch(WebException x){status=x.Status==WebExceptionStatus.NameResolutionFailure?CoreWebView2WebErrorStatus.HostNameNotResolved:x.Status==WebExceptionStatus.ConnectFailure?CoreWebView2WebErrorStatus.CannotConnect:x.Status==WebExceptionStatus.Timeout?CoreWebView2WebErrorStatus.Timeout:x.Status==WebExceptionStatus.ProtocolError?CoreWebView2WebErrorStatus.HttpError:status;}
    catch(Exception){}
-   view.BeginInvoke((Action)delegate{view.Render(uri,html);if(NavigationCompleted!=null){NavigationCompleted(this,new CoreWebView2NavigationCompletedEventArgs{IsSuccess=html!=null,WebErrorStatus=status});}});});}
+   view.BeginInvoke((Action)delegate{if(n!=loads){return;}view.Render(uri,html);if(NavigationCompleted!=null){NavigationCompleted(this,new CoreWebView2NavigationCompletedEventArgs{IsSuccess=html!=null,WebErrorStatus=status});}});});}
  public void Reload(){if(source!=null){Navigate(source);}}
  /// <summary>
  /// The requested page opens only in a NewWindow that the handler sets, once every deferral it took is complete.
