@@ -19,7 +19,7 @@ internal static class Program {
  /// folder name. Each install location then gets its own settings and browser profile, and paths
  /// that differ only in case share them.
  /// </summary>
- private static string FolderId(string s){using(var sha=SHA256.Create()){return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s.ToLowerInvariant()))).Replace("-"," ").Replace(" ","").Substring(0,16);}}
+ private static string FolderId(string s){using(var sha=SHA256.Create()){return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s.ToLowerInvariant()))).Replace("-","").Substring(0,16);}}
  /// <summary>
  /// The per-user file takes precedence over desktop-settings.json beside the executable. A null
  /// deserialization result falls back to defaults, while malformed JSON throws to the caller.
