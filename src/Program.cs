@@ -47,7 +47,7 @@ public sealed class Settings {public string AppUrl{get;set;}public string Contro
  public static bool ValidUrl(string value){Uri uri;return Uri.TryCreate(value,UriKind.Absolute,out uri)&&String.IsNullOrEmpty(uri.UserInfo)&&((uri.Scheme=="https")||(uri.Scheme=="http"&&uri.IsLoopback));}}
 internal sealed class Setup : Form {internal Settings Value;private TextBox app=new TextBox();private TextBox controller=new TextBox();private TextBox title=new TextBox();
  internal Setup(Settings s){Text="Clinic Management — Organisation Setup";ClientSize=new Size(570,285);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterScreen;
-  var note=new Label{Text="Enter the URLs of YOUR hosted shop and access-control panel.",AutoSize=true,Location=new Point(20,18)};Controls.Add(note);
+  Controls.Add(new Label{Text="Enter the URLs of YOUR hosted shop and access-control panel.",AutoSize=true,Location=new Point(20,18)});
   AddField("Clinic HTTPS URL",app,55,s.AppUrl);AddField("Admin Panel HTTPS URL",controller,110,s.ControllerUrl);AddField("Window title",title,165,s.WindowTitle);
   var save=new Button{Text="Save and Open",Location=new Point(330,235),Size=new Size(130,30)};var cancel=new Button{Text="Cancel",Location=new Point(470,235),Size=new Size(80,30),DialogResult=DialogResult.Cancel};
   // The trimmed text is validated here, and that same trimmed text is what gets saved.
